@@ -424,7 +424,7 @@ namespace KidsGuard
             if (programs == null)
                 return;
 
-            var endReplace = programs.Where(x => x.Action == ProgramAction.LIMITED || x.Action == ProgramAction.DISABLED);
+            var endReplace = programs.Where(x => x.Action == ProgramAction.LIMITED || x.Action == ProgramAction.BLOCKED);
             foreach (var pr in endReplace)
             {
                 if (pr.Action == ProgramAction.BLOCKED)
