@@ -93,35 +93,51 @@ namespace KidsGuard.PrgBlocker
 
         private void Watch(HashSet<int> knownIds, CancellationToken token)
         {
+            // Unlisted new processes that had no window yet, with when each was first seen.
+            var windowless = new Dictionary<int, DateTime>();
             while (!token.WaitHandle.WaitOne(1000))
             {
                 var processes = Process.GetProcesses();
-                foreach (var process in processes.Where(x => !knownIds.Contains(x.Id)))
+                var stillWindowless = new Dictionary<int, DateTime>();
+                foreach (var process in processes)
                 {
-                    CheckStartedProcess(process);
+                    var firstSeen = DateTime.UtcNow;
+                    var isNew = !knownIds.Contains(process.Id);
+                    if (!isNew && !(windowless.TryGetValue(process.Id, out firstSeen) && DateTime.UtcNow - firstSeen < TimeSpan.FromSeconds(10)))
+                        continue;
+                    if (CheckStartedProcess(process, isNew))
+                        stillWindowless[process.Id] = firstSeen;
                 }
                 knownIds = new HashSet<int>(processes.Select(x => x.Id));
+                windowless = stillWindowless;
             }
         }
 
-        private void CheckStartedProcess(Process process)
+        /// <summary>
+        /// Reports a new process and ends it if the list does not allow it. Tells whether it is
+        /// unlisted and has no window yet, so that it is to be looked at again.
+        /// </summary>
+        private bool CheckStartedProcess(Process process, bool isNew)
         {
             try
             {
                 var name = process.ProcessName;
                 var handler = ProcessStarted;
-                if (handler != null)
+                if (isNew && handler != null)
                     handler(name);
                 if (OnlyMonitoring)
-                    return;
+                    return false;
                 var entry = ProgramsList.ToList().FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
                 if (entry != null ? entry.Action == ProgramAction.BLOCKED : OnlyAllowed && process.MainWindowHandle != IntPtr.Zero)
                     process.Kill();
+                else
+                    return entry == null && OnlyAllowed;
             }
             catch (Exception)
             {
                 // The process has already ended or may not be touched.
             }
+            return false;
         }
     }
 }
