@@ -19,7 +19,7 @@ namespace KidsGuard.Tests
             agent.RunAgent();
             try
             {
-                Process.Start("sleep", "1");
+                Process.Start("sleep", "3");
                 Assert.True(Wait.Until(() => sleepRuns() == before + 1, 5));
                 Assert.Contains(agent.GetHistoryForDay(DateTime.Now), x => x.SAction == SystemAction.ProgramRun && x.ProgramName == "sleep");
                 Assert.Empty(agent.GetHistoryForDay(new DateTime(2001, 1, 1)));
@@ -29,7 +29,7 @@ namespace KidsGuard.Tests
                 agent.StopAgent();
             }
 
-            Process.Start("sleep", "1");
+            Process.Start("sleep", "3");
             Assert.False(Wait.Until(() => sleepRuns() > before + 1, 3));
         }
 
