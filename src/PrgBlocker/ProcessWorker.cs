@@ -99,11 +99,14 @@ namespace KidsGuard.PrgBlocker
             {
                 var processes = Process.GetProcesses();
                 var stillWindowless = new Dictionary<int, DateTime>();
+                var now = DateTime.UtcNow;
                 foreach (var process in processes)
                 {
-                    var firstSeen = DateTime.UtcNow;
+                    DateTime firstSeen;
                     var isNew = !knownIds.Contains(process.Id);
-                    if (!isNew && !(windowless.TryGetValue(process.Id, out firstSeen) && DateTime.UtcNow - firstSeen < TimeSpan.FromSeconds(10)))
+                    if (isNew)
+                        firstSeen = now;
+                    else if (!windowless.TryGetValue(process.Id, out firstSeen) || now - firstSeen >= TimeSpan.FromSeconds(10))
                         continue;
                     if (CheckStartedProcess(process, isNew))
                         stillWindowless[process.Id] = firstSeen;
