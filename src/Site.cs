@@ -37,6 +37,7 @@ namespace KidsGuard
                 {
                     value = value.ToLower();
                     value = value.Replace("http://", "");
+                    value = value.Replace("https://", "");
                     value = value.Replace("www.", "");
                     string[] url = value.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
                     if (url != null && url.Length >= 1)
@@ -59,6 +60,7 @@ namespace KidsGuard
                 {
                     value = value.ToLower();
                     value = value.Replace("http://", "");
+                    value = value.Replace("https://", "");
                     if (value.Trim().IndexOf("www.") != 0)
                     {
                         value = value.Replace("www.", "");

@@ -53,6 +53,21 @@ namespace KidsGuard.Tests
         }
 
         [Fact]
+        public void SecureAddressIsBlockedByItsHost()
+        {
+            Settings.Default.InternetBlockerEnabled = true;
+            var sb = new SiteBlocker();
+            var site = new Site { Name = "https://www." + _domain, Url = "https://www." + _domain };
+            sb.AddBlockSite(site);
+
+            Assert.Equal(_domain.Split('.')[0], site.Name);
+            Assert.Contains(sb.GetBlockedWebSites(), x => x.Url == "www." + _domain);
+            Assert.Contains("127.0.0.1 " + _domain, Hosts());
+            sb.UnblockDomain(new[] { "www." + _domain });
+            Assert.DoesNotContain(Hosts(), x => x.Contains(_domain));
+        }
+
+        [Fact]
         public void SiteAddedWhileFilterIsOffIsOnlySaved()
         {
             Settings.Default.InternetBlockerEnabled = false;
