@@ -37,6 +37,8 @@ namespace KidsGuard
                 {
 
                     GrpService.Stop();
+                    // Helpers are ended, and the service started again, only once it has stopped.
+                    GrpService.WaitForStatus(ServiceControllerStatus.Stopped);
                     isStarted = true;
                 }
             }
