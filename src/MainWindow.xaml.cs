@@ -41,7 +41,7 @@ namespace KidsGuard
 
             // CurrentProgramRun marks this run's start and is later used for the daily reset of
             // the usage counter.
-            if (Settings.Default.LastProgramStart != default(DateTime) && Settings.Default.LastProgramStart < DateTime.Now)
+            if (Settings.Default.LastProgramStart == default(DateTime) || Settings.Default.LastProgramStart < DateTime.Now)
             {
                 Settings.Default.CurrentProgramRun = DateTime.Now;
             }
@@ -225,7 +225,9 @@ namespace KidsGuard
         /// </summary>
         private void _bgw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (e.Cancelled)
+            // The tick's timeout path has already released a sync it cancelled, though the worker
+            // does not see the cancellation once it has begun.
+            if (e.Cancelled || _bgw.CancellationPending)
             {
                 return;
             }
@@ -283,9 +285,13 @@ namespace KidsGuard
                 _watch.Stop();
                 // The daily counter is reset when the last successful time sync or this run's
                 // start falls on an earlier calendar day. That way usage from yesterday is not
-                // charged to today.
+                // charged to today. A run that goes past midnight then counts from now, so the
+                // counter is reset once and not on every later tick.
                 if (Settings.Default.LastSynchronizationTime != default(DateTime) && Settings.Default.LastSynchronizationTime.Date < currentDate.Date || Settings.Default.CurrentProgramRun.Date < currentDate.Date)
+                {
                     Settings.Default.PCTotalUse = 0;
+                    Settings.Default.CurrentProgramRun = currentDate;
+                }
                 Settings.Default.PCTotalUse += (int)(_watch.ElapsedMilliseconds / 1000);
                 var res = Settings.Default.UsageLimits;
                 // A limit of 0 or less is treated as one hour, so turning the limit on always
@@ -320,7 +326,7 @@ namespace KidsGuard
                 // ignored
             }
 
-            var programs = Programs;
+            var programs = new ObservableCollection<Pgram>(Programs);
             StartInThread(() => CheckRunnedProcesses(currentDate, isWorkingDay, programs));
 
             // A sync time is set only after a successful NTP answer. Computer-hour shutdowns are
@@ -756,9 +762,9 @@ namespace KidsGuard
             selected.WokringDayTo = cmbPGWDTo.SelectedIndex;
             selected.WeekendDayFrom = cmbPGWeDFrom.SelectedIndex;
             selected.WeekendDayTo = cmbPGWeTo.SelectedIndex;                
-            var prgms = Programs;
-            // The backup runs on a worker thread, so the collection is captured into a local
-            // first.
+            var prgms = new ObservableCollection<Pgram>(Programs);
+            // The backup runs on a worker thread, so it is given a copy of the collection that
+            // later edits do not change.
             StartInThread(() => ProgramBlocker.CreateBlockedPrgmsBackUp(prgms));
             }
             lvPrograms.SelectedItem = selected;
