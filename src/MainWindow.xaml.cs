@@ -89,7 +89,6 @@ namespace KidsGuard
             _bgw.RunWorkerCompleted += _bgw_RunWorkerCompleted;
             
             _settingsUp = new DispatcherTimer();
-            var appPath = System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             isInitialized = true;
         }
         public MainWindow(WindowState windowState):this()
@@ -572,7 +571,7 @@ namespace KidsGuard
             {
                 tm = new NTPClient(lstHost);
             }
-            if (tm == null || tm != null && !tm.Connect(true))
+            if (tm == null || !tm.Connect(true))
             {
                 for (var i = 0; i < timeHosts.Length; i++)
                 {
@@ -1066,7 +1065,7 @@ namespace KidsGuard
         /// </summary>
         private void MetroWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            if (!(_watch == null) & _watch.IsRunning)
+            if (_watch != null && _watch.IsRunning)
             {
                 _watch.Stop();
                 if (Settings.Default.LastSynchronizationTime != default(DateTime) && Settings.Default.LastSynchronizationTime.Date < DateTime.Now.Date || Settings.Default.CurrentProgramRun.Date < DateTime.Now.Date)
@@ -1074,7 +1073,6 @@ namespace KidsGuard
                 Settings.Default.PCTotalUse += (int)(_watch.ElapsedMilliseconds / 1000);
             }
 
-            var res = Settings.Default.LastSynchronizationTime;
             if (Settings.Default.LastSynchronizationTime < DateTime.Now)
             {
                 // Both branches record the same start and end times for the next start-up's day
@@ -1110,7 +1108,7 @@ namespace KidsGuard
 
             if (result == true)
             {
-                var selectedFile = string.Format("{0}", dlg.FileName);
+                var selectedFile = dlg.FileName;
                 tbPrgmPath.Text = selectedFile;
                 tbPrgName.Text = System.IO.Path.GetFileNameWithoutExtension(selectedFile);
             }
