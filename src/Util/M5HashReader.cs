@@ -31,7 +31,7 @@ namespace KidsGuard.Util
                             var bytes = md5.ComputeHash(stream);
                             foreach (var item in bytes)
                             {
-                                sb.Append(item.ToString("x2").ToLower());
+                                sb.Append(item.ToString("x2"));
                             }
                             resultHash = sb.ToString();
                         }
@@ -45,7 +45,7 @@ namespace KidsGuard.Util
                     var bytes = md5.ComputeHash(Encoding.UTF8.GetBytes(filePath));
                     foreach (var item in bytes)
                     {
-                        sb.Append(item.ToString("x2").ToLower());
+                        sb.Append(item.ToString("x2"));
                     }
                     resultHash = sb.ToString();
                 }
