@@ -257,9 +257,9 @@ namespace KidsGuard
             // Takes the minute within each 20-minute block: minute 41 gives 41 - 20*2 = 1. A
             // backup is made only in minutes 1-2, 21-22 and 41-42. The tick is 120 or 210 seconds,
             // so most blocks get one backup at most, and some get none.
-            var minSspan = DateTime.Now.Minute; 
-            var min = minSspan - 20 * (minSspan / 20);
-            if(min > 0 && min <= 2)
+            var minute = DateTime.Now.Minute; 
+            var minuteInBlock = minute - 20 * (minute / 20);
+            if(minuteInBlock > 0 && minuteInBlock <= 2)
             {
                 Settings.Default.Hash = SettingsHelper.GetSettingsHash(Settings.Default);
                 var th = new Thread(() => SettingsHelper.CreateSettingsBackUp(Settings.Default)){Name = "Create Settings BackUp"};
@@ -292,14 +292,14 @@ namespace KidsGuard
                     Settings.Default.CurrentProgramRun = currentDate;
                 }
                 Settings.Default.PCTotalUse += (int)(_watch.ElapsedMilliseconds / 1000);
-                var res = Settings.Default.UsageLimits;
+                var limitHours = Settings.Default.UsageLimits;
                 // A limit of 0 or less is treated as one hour, so turning the limit on always
                 // allows some use. With UsageLimits = 3, shutdown happens once PCTotalUse passes 3
                 // * 3600 = 10800 seconds.
-                res = res <= 0 ? 1 : res;
+                limitHours = limitHours <= 0 ? 1 : limitHours;
                 // Enforced only while the login overlay is shown. A logged-in parent is never shut
                 // down by the usage cap.
-                if (Settings.Default.UsageLimitsOn && Settings.Default.PCTotalUse > res * 60 * 60 && grdLogin.Visibility == Visibility.Visible)
+                if (Settings.Default.UsageLimitsOn && Settings.Default.PCTotalUse > limitHours * 60 * 60 && grdLogin.Visibility == Visibility.Visible)
                 {
                    ShutDownAcync();
                 }
@@ -429,8 +429,8 @@ namespace KidsGuard
             if (programs == null)
                 return;
 
-            var endReplace = programs.Where(x => x.Action == ProgramAction.LIMITED || x.Action == ProgramAction.BLOCKED);
-            foreach (var pr in endReplace)
+            var enforced = programs.Where(x => x.Action == ProgramAction.LIMITED || x.Action == ProgramAction.BLOCKED);
+            foreach (var pr in enforced)
             {
                 if (pr.Action == ProgramAction.BLOCKED)
                 {
@@ -1163,16 +1163,16 @@ namespace KidsGuard
 
             if (lvUserAct.ItemsSource != null)
             {
-                var olcl = lvUserAct.ItemsSource as ObservableCollection<HistoryDay>;
-                var n = new ObservableCollection<HistoryDay>();
-                foreach (var hstr in olcl)
+                var shown = lvUserAct.ItemsSource as ObservableCollection<HistoryDay>;
+                var filtered = new ObservableCollection<HistoryDay>();
+                foreach (var entry in shown)
                 {
-                    if (hstr.SAction == SystemAction.SystemLogon || hstr.SAction == SystemAction.SystemShutDown)
+                    if (entry.SAction == SystemAction.SystemLogon || entry.SAction == SystemAction.SystemShutDown)
                     {
-                        n.Add(hstr);
+                        filtered.Add(entry);
                     }
                 }
-                lvUserAct.ItemsSource = n;
+                lvUserAct.ItemsSource = filtered;
             }
         }
 
@@ -1185,16 +1185,16 @@ namespace KidsGuard
         {
             if (lvUserAct.ItemsSource != null)
             {
-                var olcl = lvUserAct.ItemsSource as ObservableCollection<HistoryDay>;
-                var n = new ObservableCollection<HistoryDay>();
-                foreach (var hstr in olcl)
+                var shown = lvUserAct.ItemsSource as ObservableCollection<HistoryDay>;
+                var filtered = new ObservableCollection<HistoryDay>();
+                foreach (var entry in shown)
                 {
-                    if (hstr.SAction != SystemAction.SystemLogon && hstr.SAction != SystemAction.SystemShutDown)
+                    if (entry.SAction != SystemAction.SystemLogon && entry.SAction != SystemAction.SystemShutDown)
                     {
-                        n.Add(hstr);
+                        filtered.Add(entry);
                     }
                 }
-                lvUserAct.ItemsSource = n;
+                lvUserAct.ItemsSource = filtered;
             }
         }
         #endregion
