@@ -71,8 +71,8 @@ namespace KidsGuard
             }
             _watch = new Stopwatch();
             _watch.Start();
-            _timercontroller = new Stopwatch();
-            _timercontroller.Start();
+            _syncWatch = new Stopwatch();
+            _syncWatch.Start();
             cmbPCWDFrom.ItemsSource = Times;
             lvSites.ItemsSource = Sites;
             lvUserAct.ItemsSource = new ObservableCollection<HistoryDay>();
@@ -216,7 +216,7 @@ namespace KidsGuard
             Settings.Default.Save();
         }
 
-        #region WezeUp
+        #region Timer tick
         /// <summary>
         /// A cancelled sync changes nothing. Otherwise the timer is paused while the result is
         /// applied, so no tick fires in between. A successful sync stretches the interval to 210
@@ -239,7 +239,7 @@ namespace KidsGuard
                 _systemRun.Interval = TimeSpan.FromSeconds(210);
             }
             UpdateSettingsAndTime(result != null && result.ConnectionResult);
-            controller--;            
+            pendingSyncs--;            
             _systemRun.IsEnabled = true;
         }
 
@@ -507,9 +507,9 @@ namespace KidsGuard
         /// The XxxIsW flags mark weekend days, so a working day is one whose flag is off. The
         /// default branch handles Saturday.
         /// </summary>
-        private bool IsWorkingDay(DayOfWeek dt)
+        private bool IsWorkingDay(DayOfWeek day)
         {
-            switch (dt)
+            switch (day)
             {
                 case DayOfWeek.Sunday:
                     {
@@ -543,7 +543,7 @@ namespace KidsGuard
         }
 
         /// <summary>
-        /// Runs off the UI thread. controller counts the sync that is in flight; the completion
+        /// Runs off the UI thread. pendingSyncs counts the sync that is in flight; the completion
         /// handler or the tick's timeout path decrements it.
         /// </summary>
         private void _bgw_DoWork(object sender, DoWorkEventArgs e)
@@ -553,7 +553,7 @@ namespace KidsGuard
             {
                 e.Cancel = true;
             }
-            controller++;
+            pendingSyncs++;
             var lstHost = Settings.Default.LastAccesedTimeHost;
             var befTm = DateTime.Now;
             // NTP needs a working connection, so a connection closed by the time rules is opened
@@ -591,7 +591,7 @@ namespace KidsGuard
         }
         private readonly string[] timeHosts = { "time.windows.com", "time.nist.gov", "time-nw.nist.gov", "time-a.nist.gov", "time-b.nist.gov" };
         private Stopwatch _watch;
-        private Stopwatch _timercontroller;
+        private Stopwatch _syncWatch;
         private DispatcherTimer _systemRun;
         private BackgroundWorker _bgw;
         private DispatcherTimer _settingsUp;
@@ -601,39 +601,39 @@ namespace KidsGuard
         private static volatile bool isInitialized;
         private static volatile bool startAfterStop;
 
-        private static volatile int controller;
+        private static volatile int pendingSyncs;
         /// <summary>
-        /// _timercontroller measures time since the last sync was started. Under 600 seconds with
+        /// _syncWatch measures time since the last sync was started. Under 600 seconds with
         /// no sync pending, a new sync starts.
         /// </summary>
         private void _systemRun_Tick(object sender, EventArgs e)
         {
-            if (_timercontroller != null && _timercontroller.IsRunning)
+            if (_syncWatch != null && _syncWatch.IsRunning)
             {
-                _timercontroller.Stop();
-                if (_timercontroller.ElapsedMilliseconds / 1000 < 600 && controller == 0)
+                _syncWatch.Stop();
+                if (_syncWatch.ElapsedMilliseconds / 1000 < 600 && pendingSyncs == 0)
                 {
                     if (!_bgw.IsBusy)
                     {
                         _bgw.RunWorkerAsync();
                     }
-                    _timercontroller.Reset();
-                    _timercontroller.Start();
+                    _syncWatch.Reset();
+                    _syncWatch.Start();
                 }
                 else
                 {
                     // If a sync has been pending for more than 300 seconds, it is cancelled. The
                     // rules then run without a confirmed clock, and the pending count is released.
-                    if (_timercontroller.ElapsedMilliseconds / 1000 > 300)
+                    if (_syncWatch.ElapsedMilliseconds / 1000 > 300)
                     {
                         _bgw.CancelAsync();
                         UpdateSettingsAndTime(false);
-                        controller--;
-                        _timercontroller.Reset();
-                        _timercontroller.Start();
+                        pendingSyncs--;
+                        _syncWatch.Reset();
+                        _syncWatch.Start();
                     }
                 }
-                _timercontroller.Start();
+                _syncWatch.Start();
             }
         }
         #endregion
@@ -966,31 +966,31 @@ namespace KidsGuard
             var mw = sender as MetroWindow;
             if (mw != null && mw.WindowState == WindowState.Minimized && !string.IsNullOrEmpty(Settings.Default.Controller))
             {
-                if (dt != null)
-                    dt.Stop();
-                dt = new DispatcherTimer();
-                dt.Interval = TimeSpan.FromMilliseconds(30000);
-                dt.Tick += dt_Tick;
-                dt.Start();
+                if (_lockTimer != null)
+                    _lockTimer.Stop();
+                _lockTimer = new DispatcherTimer();
+                _lockTimer.Interval = TimeSpan.FromMilliseconds(30000);
+                _lockTimer.Tick += _lockTimer_Tick;
+                _lockTimer.Start();
             }
             else
             {
                 if (mw != null)
                     if (mw.WindowState == WindowState.Normal || mw.WindowState == WindowState.Maximized)
                     {
-                        if (dt != null)
-                            dt.Stop();
+                        if (_lockTimer != null)
+                            _lockTimer.Stop();
                     }
             }
 
         }
-        private DispatcherTimer dt;
+        private DispatcherTimer _lockTimer;
         /// <summary>
         /// One-shot timer: it stops itself and locks the window.
         /// </summary>
-        private void dt_Tick(object sender, EventArgs e)
+        private void _lockTimer_Tick(object sender, EventArgs e)
         {
-            dt.Stop();
+            _lockTimer.Stop();
             grdLogin.Visibility = Visibility.Visible;
         }
         #endregion
