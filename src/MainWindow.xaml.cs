@@ -554,8 +554,8 @@ namespace KidsGuard
                 e.Cancel = true;
             }
             pendingSyncs++;
-            var lstHost = Settings.Default.LastAccesedTimeHost;
-            var befTm = DateTime.Now;
+            var lastHost = Settings.Default.LastAccesedTimeHost;
+            var timeBeforeRequest = DateTime.Now;
             // NTP needs a working connection, so a connection closed by the time rules is opened
             // briefly. The 1.5-second pause gives it time to come up, and it is closed again after
             // the query.
@@ -564,21 +564,21 @@ namespace KidsGuard
                 InternetConnector.DisableInternetConnection(false);
                 Thread.Sleep(1500);
             }
-            NTPClient tm = null;
+            NTPClient ntp = null;
             // The host that answered last time is tried first. The list is then walked, skipping
             // that host, until one connects.
-            if (!string.IsNullOrEmpty(lstHost))
+            if (!string.IsNullOrEmpty(lastHost))
             {
-                tm = new NTPClient(lstHost);
+                ntp = new NTPClient(lastHost);
             }
-            if (tm == null || !tm.Connect(true))
+            if (ntp == null || !ntp.Connect(true))
             {
                 for (var i = 0; i < timeHosts.Length; i++)
                 {
-                    if (!string.IsNullOrEmpty(lstHost) && lstHost == timeHosts[i])
+                    if (!string.IsNullOrEmpty(lastHost) && lastHost == timeHosts[i])
                         continue;
-                    tm = new NTPClient(timeHosts[i]);
-                    if (tm.Connect(true))
+                    ntp = new NTPClient(timeHosts[i]);
+                    if (ntp.Connect(true))
                         break;
                 }
             }
@@ -586,8 +586,8 @@ namespace KidsGuard
             {
                 InternetConnector.DisableInternetConnection(true);
             }
-            tm.TimeBeforeRequest = befTm;
-            e.Result = tm;
+            ntp.TimeBeforeRequest = timeBeforeRequest;
+            e.Result = ntp;
         }
         private readonly string[] timeHosts = { "time.windows.com", "time.nist.gov", "time-nw.nist.gov", "time-a.nist.gov", "time-b.nist.gov" };
         private Stopwatch _watch;
